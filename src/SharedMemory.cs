@@ -159,7 +159,7 @@ namespace TELVAREX
         void ReadElementHeader(int intPosition)
         {
             byte[] bytehead = new byte[elementHeaderSize];
-            IntPtr pintPointerPosition = new IntPtr(((int)objMapViewPointer) + intPosition);
+            IntPtr pintPointerPosition = new IntPtr(((long)objMapViewPointer) + intPosition);
             Marshal.Copy(pintPointerPosition, bytehead, 0, elementHeaderSize);
             eHeader = new ElementHeader(bytehead);
         }
@@ -173,7 +173,7 @@ namespace TELVAREX
         void WriteElementHeader(int intPosition)
         {
             byte[] bytehead = eHeader.BuildByteHeader();
-            IntPtr pintPointerPosition = new IntPtr(((int)objMapViewPointer) + intPosition);
+            IntPtr pintPointerPosition = new IntPtr(((long)objMapViewPointer) + intPosition);
             Marshal.Copy(bytehead, 0, pintPointerPosition, bytehead.Length);
         }
 
@@ -227,7 +227,7 @@ namespace TELVAREX
                         if (blockdataSize > data.Length - intDataPosition)
                             throw new System.IO.InvalidDataException("Element size exceeds the message length");
 
-                        IntPtr pPointerPosition = new IntPtr(((int)objMapViewPointer) + qHeader.FirstElementOffset + elementHeaderSize);
+                        IntPtr pPointerPosition = new IntPtr(((long)objMapViewPointer) + qHeader.FirstElementOffset + elementHeaderSize);
                         Marshal.Copy(pPointerPosition, data, intDataPosition, blockdataSize);
                         intDataPosition += blockdataSize;
                         qHeader.NumberOfElements -= 1;
@@ -296,7 +296,7 @@ namespace TELVAREX
 
                         WriteElementHeader(qHeader.FirstFreeOffset);
 
-                        IntPtr pPointerPosition = new IntPtr(((int)objMapViewPointer) + qHeader.FirstFreeOffset + elementHeaderSize);
+                        IntPtr pPointerPosition = new IntPtr(((long)objMapViewPointer) + qHeader.FirstFreeOffset + elementHeaderSize);
                         Marshal.Copy(data, intDataPosition, pPointerPosition, dataBlockSize);
                         intDataPosition += dataBlockSize;
                     }
@@ -307,7 +307,7 @@ namespace TELVAREX
 
                         WriteElementHeader(qHeader.FirstFreeOffset);
 
-                        IntPtr pPointerPosition = new IntPtr(((int)objMapViewPointer) + qHeader.FirstFreeOffset + elementHeaderSize);
+                        IntPtr pPointerPosition = new IntPtr(((long)objMapViewPointer) + qHeader.FirstFreeOffset + elementHeaderSize);
                         Marshal.Copy(data, intDataPosition, pPointerPosition, data.Length - intDataPosition);
                         intDataPosition =  data.Length;
                     }
