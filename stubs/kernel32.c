@@ -27,14 +27,19 @@ int CreateFileMappingA(intptr_t file, void *attributes, int protect, int sizeHig
 {
     char path[256];
     struct stat st;
-    int fd;
+    int fd, error = 0;
     snprintf(path, sizeof path, "/%s", name);
     fd = shm_open(path, O_RDWR | O_CREAT, 0666);
     if (fd < 0)
         return fail(errno);
-    if (fstat(fd, &st) != 0 || (st.st_size == 0 && (sizeLow <= 0 ? (errno = EINVAL) : ftruncate(fd, sizeLow)) != 0))
+    if (fstat(fd, &st) != 0)
+        error = errno;
+    else if (st.st_size == 0 && sizeLow <= 0)
+        error = EINVAL;
+    else if (st.st_size == 0 && ftruncate(fd, sizeLow) != 0)
+        error = errno;
+    if (error != 0)
     {
-        int error = errno;
         close(fd);
         return fail(error);
     }
