@@ -26,6 +26,7 @@ namespace TELVAREX
             }
             catch (Exception)
             {
+                throw;
             }
         }
 

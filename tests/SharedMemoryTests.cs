@@ -100,12 +100,9 @@ public class SharedMemoryTests
     }
 
     [Fact]
-    public void AQueueThatCouldNotBeMappedAnswersWithoutThrowing()
+    public void AQueueThatCannotBeMappedIsNotOpened()
     {
-        SharedMemory queue = NewQueue(0);
-        Assert.Equal(IPC.IPCErrorCodes.EXCEPTIONCHECKSTATUS, queue.WriteBytes(Message(10)));
-        Assert.Equal(0, queue.NumberOfElements());
-        Assert.Null(queue.ReadBytes());
+        Assert.Throws<IOException>(() => NewQueue(0));
     }
 
     static String[] Uses(String name)
