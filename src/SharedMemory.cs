@@ -35,13 +35,13 @@ namespace TELVAREX
             if (!object.Equals(objMapViewPointer, IntPtr.Zero))
             {
                 ApiHelper.UnmapViewOfFile(objMapViewPointer);
-                IntPtr pIntMapHandle = new IntPtr(intMapHandle);
-                uint handflags;
-                Boolean returnvalue = ApiHelper.GetHandleInformation(pIntMapHandle, out handflags);
-                if (returnvalue)
-                {
-                    ApiHelper.CloseHandle(pIntMapHandle);
-                }
+            }
+            IntPtr pIntMapHandle = new IntPtr(intMapHandle);
+            uint handflags;
+            Boolean returnvalue = ApiHelper.GetHandleInformation(pIntMapHandle, out handflags);
+            if (returnvalue)
+            {
+                ApiHelper.CloseHandle(pIntMapHandle);
             }
         }
 
