@@ -245,7 +245,7 @@ namespace TELVAREX
                 }
 
             }
-            catch (Exception e) { String error = e.ToString(); }
+            catch (Exception e) { String error = e.ToString(); data = null; }
 
             return data;
         }
