@@ -17,6 +17,7 @@ namespace TELVAREX
         {
             Name = name;
             QueueSize = queueSize;
+            Name = new QueueHeader(BuildByteHeader()).Name; // as the header holds it: a long name is cut to fit
         }
 
         public QueueHeader(byte[] bytes)

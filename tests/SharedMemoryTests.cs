@@ -64,10 +64,12 @@ public class SharedMemoryTests
         Assert.Equal(wrapping, queue.ReadBytes());
     }
 
-    [Fact]
-    public void ASecondOpenerJoinsTheQueueWithoutResettingIt()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(100)]
+    public void ASecondOpenerJoinsTheQueueWithoutResettingIt(int nameLengthAdded)
     {
-        String name = Guid.NewGuid().ToString();
+        String name = Guid.NewGuid().ToString() + new String('n', nameLengthAdded);
         SharedMemory first = new SharedMemory(name, 4096);
         first.WriteBytes(Message(30));
         SharedMemory second = new SharedMemory(name, 4096);
