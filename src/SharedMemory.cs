@@ -264,8 +264,8 @@ namespace TELVAREX
                 if (data.Length == 0 || data.Length > qHeader.QueueSize)
                     return IPC.IPCErrorCodes.QUEUEFULL;
 
-                int itest = (data.Length % dataBlockSize == 0) ? 0 : 1;
-                int blocksWritten = (data.Length / dataBlockSize) + itest;
+                int partialBlock = (data.Length % dataBlockSize == 0) ? 0 : 1;
+                int blocksWritten = (data.Length / dataBlockSize) + partialBlock;
 
                 int blocksAvailable = (qHeader.QueueSize - headerSize) / blockSize;
 
