@@ -113,16 +113,16 @@ namespace TELVAREX
 
             byte[] bytes = new byte[headerSize];
 
-            QueueHeader qHeader2 = null;
+            QueueHeader mappedHeader = null;
 
             try
             {
                 Marshal.Copy(objMapViewPointer, bytes, 0, headerSize);
-                qHeader2 = new QueueHeader(bytes);
+                mappedHeader = new QueueHeader(bytes);
             }
             catch { }
 
-            if (qHeader2 == null || qHeader2.Name != qHeader.Name)
+            if (mappedHeader == null || mappedHeader.Name != qHeader.Name)
             {
                 qHeader.FirstFreeOffset = headerSize;
                 qHeader.FirstElementOffset = headerSize;
