@@ -94,9 +94,9 @@ namespace TELVAREX
 
 
 
-            IntPtr pIntMapHandle = new IntPtr(-1);
+            IntPtr pFileHandle = new IntPtr(-1);
 
-            intMapHandle = ApiHelper.CreateFileMapping(pIntMapHandle, ref sa, 4, 0, queueSize, ref name);
+            intMapHandle = ApiHelper.CreateFileMapping(pFileHandle, ref sa, 4, 0, queueSize, ref name);
 
             if (intMapHandle == 0)
                 throw new System.IO.IOException("CreateFileMapping failed with error code " + ApiHelper.GetLastError());
