@@ -192,9 +192,8 @@ namespace TELVAREX
                 }
                 WriteHeader();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                String error = e.ToString();
             }
         }
 
@@ -245,7 +244,7 @@ namespace TELVAREX
                 }
 
             }
-            catch (Exception e) { String error = e.ToString(); data = null; }
+            catch (Exception) { data = null; }
 
             return data;
         }
@@ -326,9 +325,8 @@ namespace TELVAREX
                 while (intDataPosition < data.Length);
                 WriteHeader();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                String error = e.ToString();
                 result = IPC.IPCErrorCodes.EXCEPTIONCHECKSTATUS;
             }
 
