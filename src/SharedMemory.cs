@@ -56,7 +56,7 @@ namespace TELVAREX
             if (returnvalue == 0)
                 throw new Exception("InitializeSecurityDescriptor failed with error code " + ApiHelper.GetLastError());
 
-            IntPtr nullDACL = new IntPtr(0);
+            IntPtr nullDACL = IntPtr.Zero;
             returnvalue = ApiHelper.SetSecurityDescriptorDacl(ref sd, 1, nullDACL, 0);
             if (returnvalue == 0)
                 throw new Exception("SetSecurityDescriptorDacl failed with error code " + ApiHelper.GetLastError());
